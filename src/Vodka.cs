@@ -24,6 +24,30 @@ namespace ZalleZa {
   public string ZallezaRoot;
   public bool ModsInstalled;
   public string BuildFamily="vodka";
+  /// <summary>Vodka UI config (launcher-config.json) that Save writes the ZalleZa settings into.</summary>
+  public string ConfigPath;
+  public string GameFolder { get { return GameDir; } set { GameDir=value; } }
+  public Vodka() {}
+  /// <summary>Inspect the runner with the given game, or the game saved in config, and take the saved build back.</summary>
+  public Vodka(string file,string config,string game) {
+   var saved=SubDict(ReadConfig(config),"zalleza");
+   var v=Inspect(file,game??DictStr(saved,"game"));
+   FileName=v.FileName; RuntimePath=v.RuntimePath; Version=v.Version; BuildFamily=DictStr(saved,"build")??v.BuildFamily; Stamp=v.Stamp; GameExePath=v.GameExePath; GameDir=v.GameDir; GameVersion=v.GameVersion; Platform=v.Platform; ConfigPath=config;
+  }
+  /// <summary>Settings from the raw path fields, bound to the Vodka config beside the runner (or the roaming one when only that exists).</summary>
+  public static Vodka Storable(string input,string gameInput) {
+   string config=Path.Combine(Path.GetDirectoryName(Normalize(input)),"launcher-config.json");
+   string roaming=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),"app.jalnolin.vodka","launcher-config.json");
+   return new Vodka(input,!File.Exists(config)&&File.Exists(roaming)?roaming:config,String.IsNullOrWhiteSpace(gameInput)?null:gameInput);
+  }
+  /// <summary>Take the chosen build when its runner exe sits beside the runtime (e.g. a VIctory overlay in a Vodka folder).</summary>
+  public bool TrySetBuildHint(string hint) {
+   if(hint!="vodka"&&hint!="victory"&&hint!="darner"||String.IsNullOrEmpty(RuntimePath)||!File.Exists(Path.Combine(Path.GetDirectoryName(RuntimePath),hint+".exe")))return false;
+   BuildFamily=hint; return true;
+  }
+  public string Executable() { return FileName; }
+  /// <summary>ZalleZa build folder for a runner family and version.</summary>
+  public static string ManagedFolder(string family,string version) { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZalleZa","builds",family,version); }
   static readonly string[] KnownRunnerExes = new string[]{"vodka-launcher.exe","vodka.exe","larp.exe","minixs.exe","victory.exe","darner.exe"};
   public bool CanJoin { get { return !String.IsNullOrEmpty(GameExePath) && File.Exists(GameExePath) && !String.IsNullOrEmpty(RuntimePath) && File.Exists(RuntimePath); } }
   public static string Hash(string path) { using (var input = File.OpenRead(path))using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(input)).Replace("-", ""); }
@@ -94,6 +118,12 @@ namespace ZalleZa {
     var ver=appx.SelectSingleNode("//*[local-name()='Identity']/@Version"); Version parsed; if(ver!=null&&System.Version.TryParse(ver.Value,out parsed)){ GameDir=dir; GameExePath=exe; GameVersion=parsed.ToString(); Platform="Xbox"; return true; }
    } catch(Exception){}
    return false;
+  }
+  /// <summary>The game executable behind a path or folder, or "" when there is none.</summary>
+  public static string ResolveGameExecutable(string input) { try { string exe=NormalizeGame(input); return File.Exists(exe)?exe:""; } catch(Exception){ return ""; } }
+  /// <summary>For a valid GTA VI folder, prepare the engine's online data and in-game theme.</summary>
+  public static bool TryAttachZalleZaEngine(string gameExe) {
+   try { var v=new Vodka(); if(!v.ReadGameFolder(Path.GetDirectoryName(gameExe)))return false; v.PrepareOnlineDataDirectory(null,true); v.EnsureZallezaInGameTheme(); return true; } catch(Exception){ return false; }
   }
   void ReadManifest() { try {
       string desktop=Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -460,6 +490,22 @@ namespace ZalleZa {
       }
     } catch(Exception){}
     return null;
+  }
+
+  static Dictionary<string,object> ReadConfig(string path) {
+    try { return File.Exists(path)?new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(path,System.Text.Encoding.UTF8)):null; } catch(Exception){ return null; }
+  }
+  /// <summary>Write the ZalleZa settings (build, game) into the Vodka config, keeping Vodka's own keys.</summary>
+  public void Save() {
+    var root=ReadConfig(ConfigPath)??new Dictionary<string,object>();
+    root["zalleza"]=new Dictionary<string,object>{ {"build",BuildFamily}, {"game",GameExePath} };
+    Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+    File.WriteAllText(ConfigPath,new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(root),new System.Text.UTF8Encoding(false));
+  }
+  /// <summary>Older ZalleZa builds pointed Vodka's dataDir into ZalleZa's own folder.</summary>
+  public static bool IsOldModdedConfig(string path) {
+    string data=DictStr(SubDict(ReadConfig(path),"paths"),"dataDir");
+    return data!=null&&data.StartsWith(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZalleZa"),StringComparison.OrdinalIgnoreCase);
   }
 
   static Dictionary<string,object> SubDict(Dictionary<string,object> root,string key) {
