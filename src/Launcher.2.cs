@@ -159,6 +159,8 @@ namespace ZalleZa
             // enough.
             IEnumerable<Server> filtered = connectedServers.Where(s =>
                 query.Length == 0 || Ix(s.name).Contains(query) || Ix(s.ip).Contains(query) || Ix(s.description).Contains(query));
+            // The tab filter (favorites, recent, boosted) is ServerFilter's; its name test passes with an empty query.
+            filtered = filtered.Where(new ServerFilter { Owner = this, query = "" }.Matches);
 
             // Tab 2 lists the highest ids first. Every other tab sorts by players and then by
             // boosts.

@@ -154,6 +154,7 @@ namespace ZalleZa
                 // keep their synchronously built versions.
                 try { cover = await BigArtAsync("city", 1640); orbit = await ArtAsync("rift", 380); skiff = await ArtAsync("skiff", 380); } catch { }
                 await ShowSplashAsync();
+                Boot();
             };
         }
 
