@@ -24,6 +24,7 @@ namespace ZalleZa
         public string loadingMediaUrl;
         public string vimpEndpoint;
         public string vimpVersion;
+        public string ip;
         /// <summary>
         /// If a reply leaves out a field, JavaScriptSerializer leaves it at its default, so these
         /// arrays can be null and the numbers zero.
@@ -79,5 +80,30 @@ namespace ZalleZa
         public string game;
         public int version;
         public bool pending;
+    }
+
+    public class SixIdReply
+    {
+        public bool? authenticated;
+        public string sixId;
+    }
+
+    public class ArenaReply
+    {
+        public string activeId;
+    }
+
+    public class AuditGame
+    {
+        public string exe;
+    }
+
+    public class AuditReply
+    {
+        /// <summary>
+        /// Null when the reply leaves it out, which callers treat like false.
+        /// </summary>
+        public bool? ok;
+        public AuditGame game;
     }
 }

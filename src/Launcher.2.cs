@@ -393,9 +393,9 @@ namespace ZalleZa
 
         async Task Join(Server v)
         {
-            // A false result would stop the join before api.Join is called.
+            // A false result would stop the join before the ticket is requested.
             if (!await EnsureIdentitiesLinked(v)) return;
-            await api.Join(v.id);
+            await JoinZalleZaServerFromId(v);
         }
 
         public async Task Audit(string file, string dir)

@@ -89,7 +89,7 @@ namespace ZalleZa {
         async Task JoinZalleZaServerFromId(Server server) {
             // The ticket is requested before the game check, so the embedded session and the
             // separate Game window both receive a Grant.
-            var grant = await api.Request<Grant>("/servers/" + server.id + "/join-ticket", new { });
+            var grant = await api.Join(server.id);
             if (server.game == "gta6") {
                 if (!qa && vodka != null) {
                     // A server with a vimpEndpoint needs the Vimp client, and one without it needs

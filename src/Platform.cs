@@ -225,6 +225,84 @@ namespace ZalleZa {
                 return serializer.Deserialize<T>(await response.Content.ReadAsStringAsync());
             }
         }
+        /// <summary>
+        /// A join ticket for one server. An unknown id is refused by the server and thrown by
+        /// Request.
+        /// </summary>
+        public Task<Grant> Join(string id) { return Request<Grant>("/servers/" + Uri.EscapeDataString(id) + "/join-ticket", new { }); }
+        /// <summary>
+        /// The platform's identity: signed in when /users/me names a user, whose id is the SIX ID.
+        /// </summary>
+        public async Task<SixIdReply> SixId() { MeReply me = await Request<MeReply>("/users/me"); return new SixIdReply { authenticated = me != null && me.user != null, sixId = me != null && me.user != null ? me.user.id : null }; }
+        public Task<ArenaReply> Arena() { return Request<ArenaReply>("/arenas"); }
+        /// <summary>
+        /// Selects the arena, then opens the local host to the LAN.
+        /// </summary>
+        public async Task SelectArena(string id) { await Request<object>("/arenas/select", new { id = id }); StartLocal(true); }
+        public Task<AuditReply> Audit() { return Request<AuditReply>("/audit"); }
+        public Task<bool> IsLanHosting() { return Task.FromResult(LanHosting); }
+        /// <summary>
+        /// Starts the local host in its current mode and waits up to five seconds for it to answer.
+        /// </summary>
+        public async Task EnsureStarted() { StartLocal(LanHosting); for (int i = 0; i < 20 && !ProbeAvailable(); i++) await Task.Delay(250); }
+        /// <summary>
+        /// True when the origin's port accepts a connection within half a second.
+        /// </summary>
+        public bool ProbeAvailable() {
+            try { using (System.Net.Sockets.TcpClient c = new System.Net.Sockets.TcpClient()) return c.ConnectAsync(Host, new Uri(Origin).Port).Wait(500) && c.Connected; }
+            catch { return false; }
+        }
+        public const string OfficialOriginUrl = DefaultPublicOrigin;
+        /// <summary>
+        /// Every build family's local host listens on port 3000.
+        /// </summary>
+        public static string DefaultOriginFor(string family) { return "http://127.0.0.1:3000"; }
+        /// <summary>
+        /// Takes a host URL or IP:PORT (any scheme is read as http on the same host and port), makes
+        /// it the origin and reports whether it answers.
+        /// </summary>
+        public Task<Dictionary<string, object>> ConnectDirect(string raw) {
+            Uri u = new Uri(raw.Contains("://") ? raw : "http://" + raw);
+            SetOrigin(u.Scheme == "https" ? u.GetLeftPart(UriPartial.Authority) : "http://" + u.Authority);
+            bool reachable = ProbeAvailable();
+            return Task.FromResult(new Dictionary<string, object> { { "status", reachable ? "online" : "offline" }, { "name", Host }, { "ip", Host }, { "port", new Uri(Origin).Port }, { "reachable", reachable } });
+        }
+        /// <summary>
+        /// Without a token this runs the desktop sign-in first. The result is the identity refresh.
+        /// </summary>
+        public async Task<bool> Poll() { if (http.DefaultRequestHeaders.Authorization == null) await Login(); return await RefreshIdentity(); }
+        /// <summary>
+        /// True while a signed-in account still lacks a link, so polling has something to wait for.
+        /// </summary>
+        public bool PollInFlight() { return http.DefaultRequestHeaders.Authorization != null && !ReadyToPlay; }
+        public Task<bool> RefreshProfile() { return RefreshIdentity(); }
+        /// <summary>
+        /// Unlike RefreshIdentity, a failed request throws to the caller.
+        /// </summary>
+        public async Task LinkStatus() { MeReply me = await Request<MeReply>("/users/me"); ApplyUserInfo(me.user); }
+        public async Task RequestLinkStatus(bool force) { MeReply me = await Request<MeReply>("/users/me/links", new { force = force }); ApplyUserInfo(me.user); }
+        /// <summary>
+        /// Asks the platform for the account link page and opens it in the browser.
+        /// </summary>
+        public Task StartDiscord(bool openBrowser) { return StartLink("discord", openBrowser); }
+        public Task StartSteam(bool openBrowser) { return StartLink("steam", openBrowser); }
+        private async Task StartLink(string provider, bool openBrowser) { Grant g = await Request<Grant>("/auth/" + provider + "/start", new { }); if (openBrowser) Browser(g.url); }
+        /// <summary>
+        /// The chosen language is sent as Accept-Language with every later request.
+        /// </summary>
+        public Task SetLocale(string locale) { http.DefaultRequestHeaders.AcceptLanguage.Clear(); http.DefaultRequestHeaders.AcceptLanguage.ParseAdd(locale); return Task.CompletedTask; }
+        public bool? SeedProfile;
+        public bool SurveyCompleted;
+        public string LastSetupAt;
+        /// <summary>
+        /// Writes the setup survey state to account.json beside the session file when sessions are
+        /// kept. A disk error is ignored.
+        /// </summary>
+        public void PersistAccount() {
+            if (!persistSession) return;
+            try { Directory.CreateDirectory(Path.GetDirectoryName(sessionFile)); File.WriteAllText(Path.Combine(Path.GetDirectoryName(sessionFile), "account.json"), new JavaScriptSerializer().Serialize(new { surveyCompleted = SurveyCompleted, lastSetupAt = LastSetupAt }), Encoding.UTF8); }
+            catch { }
+        }
         public async Task<Server[]> Servers() { DirectoryReply r = await Request<DirectoryReply>("/servers"); return r.servers; }
         /// <summary>
         /// An optional callback receives the grant code for local approval. Without it, the
