@@ -440,7 +440,11 @@ namespace ZalleZa
         public static void Main(string[] args)
         {
             var app = new Application();
-            var launcher = new Launcher(null, 3000);
+            // "--self-test RUNNER DIR" and "--audit FILE DIR" open a test-mode launcher on DIR and
+            // start their run once the window has loaded.
+            bool run = args.Length >= 3 && (args[0] == "--self-test" || args[0] == "--audit");
+            var launcher = new Launcher(run ? args[2] : null, 3000);
+            if (run) launcher.Loaded += async delegate { await launcher.Safe(() => args[0] == "--audit" ? launcher.Audit(args[1], args[2]) : launcher.RunSelfTest(args[1], args[2])); };
 
             // Only the first argument is checked, with a case-insensitive prefix match. A
             // remaining "42/" is trimmed of slashes to "42".
