@@ -233,7 +233,7 @@ namespace ZalleZa {
         /// <summary>
         /// The platform's identity: signed in when /users/me names a user, whose id is the SIX ID.
         /// </summary>
-        public async Task<SixIdReply> SixId() { MeReply me = await Request<MeReply>("/users/me"); return new SixIdReply { authenticated = me != null && me.user != null, sixId = me != null && me.user != null ? me.user.id : null }; }
+        public async Task<SixIdReply> SixId() { MeReply me = await Request<MeReply>("/users/me"); UserInfo u = me != null ? me.user : null; return new SixIdReply { authenticated = u != null, sixId = u != null ? u.id : null }; }
         public Task<ArenaReply> Arena() { return Request<ArenaReply>("/arenas"); }
         /// <summary>
         /// Selects the arena, then opens the local host to the LAN.
@@ -263,7 +263,7 @@ namespace ZalleZa {
         /// </summary>
         public Task<Dictionary<string, object>> ConnectDirect(string raw) {
             Uri u = new Uri(raw.Contains("://") ? raw : "http://" + raw);
-            SetOrigin(u.Scheme == "https" ? u.GetLeftPart(UriPartial.Authority) : "http://" + u.Authority);
+            SetOrigin((u.Scheme == "https" ? "https://" : "http://") + u.Authority);
             bool reachable = ProbeAvailable();
             return Task.FromResult(new Dictionary<string, object> { { "status", reachable ? "online" : "offline" }, { "name", Host }, { "ip", Host }, { "port", new Uri(Origin).Port }, { "reachable", reachable } });
         }

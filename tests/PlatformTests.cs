@@ -93,7 +93,7 @@ public class PlatformTests {
   Assert.Equal(origin, p.Origin);
   Assert.Equal(true, up["reachable"]);
   var down = await p.ConnectDirect("gtaivc://127.0.0.1:" + StandIn.FreePort());
-  Assert.Equal("http://127.0.0.1", p.Origin.Substring(0, 16));
+  Assert.StartsWith("http://127.0.0.1:", p.Origin);
   Assert.Equal(false, down["reachable"]);
  }
 }
