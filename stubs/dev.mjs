@@ -1,12 +1,15 @@
 // Stand-in for the ZalleZa platform server, a host that is not part of this repository. It keeps
-// its state in memory and serves what the launcher calls under /api/v1: the server directory and
-// favourites, the desktop sign-in (start, approval in a browser page, exchange), the identity
-// reply, logout, account links, join tickets, arenas, the audit and the runtime downloads built
-// from the files in runtime/. It does not run games. Node built-ins only.
+// its state in a JSON file in the temp folder named by its port, so a restart of the local host
+// (a mode change) keeps the accounts, sessions, favourites, links and the active arena. It serves
+// what the launcher calls under /api/v1: the server directory and favourites, the desktop sign-in
+// (start, approval in a browser page, exchange), the identity reply, logout, account links, join
+// tickets, arenas, the audit and the runtime downloads built from the files in runtime/. It does
+// not run games. Node built-ins only.
 // Start: PORT=3000 node stubs/dev.mjs (ZALLEZA_BIND_HOST defaults to 127.0.0.1).
 import http from 'node:http';
 import crypto from 'node:crypto';
 import fs from 'node:fs';
+import os from 'node:os';
 import path from 'node:path';
 import zlib from 'node:zlib';
 import { fileURLToPath } from 'node:url';
@@ -20,12 +23,15 @@ const servers = [
   { id: '1', name: 'Vice City Freeroam', game: 'gta6', mode: 'Freeroam', description: 'Open world on the local host', region: 'Local', ownerLabel: 'Stand-in', capacity: 32, tags: ['freeroam'], resources: ['freeroam'] },
   { id: '2', name: 'Meridian Sandbox', game: 'sandbox', mode: 'Sandbox', description: 'Collect the energy cores', region: 'Local', ownerLabel: 'Stand-in', capacity: 8, tags: ['sandbox'], resources: [] },
 ];
-const users = new Map();     // name -> user
-const tokens = new Map();    // token -> name
+const stateFile = path.join(os.tmpdir(), `zalleza-stand-in-${port}.json`);
+const saved = fs.existsSync(stateFile) ? JSON.parse(fs.readFileSync(stateFile, 'utf8')) : {};
+const users = new Map((saved.users || []).map(u => [u.name, { ...u, favorites: new Set(u.favorites) }])); // name -> user
+const tokens = new Map(saved.tokens);  // token -> name
 const grants = new Map();    // desktop code -> { challenge, state, name }
-const links = new Map();     // link code -> { name, provider }
+const links = new Map(saved.links);    // link code -> { name, provider }
 const tickets = new Map();   // ticket -> { name, server }
-let activeArena = null;
+let activeArena = saved.activeArena || null;
+const save = () => fs.writeFileSync(stateFile, JSON.stringify({ users: [...users.values()].map(u => ({ ...u, favorites: [...u.favorites] })), tokens: [...tokens], links: [...links], activeArena }));
 
 const token = () => crypto.randomBytes(24).toString('hex');
 const tokenOf = req => (/^Bearer (.+)$/.exec(req.headers.authorization || '') || [])[1];
@@ -162,7 +168,12 @@ async function handle(req, res) {
   return json(res, 404, { error: 'not found' });
 }
 
-http.createServer((req, res) => handle(req, res).catch(e => json(res, 400, { error: String(e.message) })))
-  .listen(port, host, () => console.log(`ZalleZa platform stand-in on http://${host}:${port}`));
+// Changes come only from posts; the state is written in the same turn as the reply, so before the
+// stand-in can see the launcher close its input for a restart.
+const server = http.createServer((req, res) => handle(req, res).then(() => req.method === 'POST' && save()).catch(e => json(res, 400, { error: String(e.message) })));
+// A mode change starts this before the old host has let go of the port, so it tries again for a while.
+let tries = 0;
+server.on('error', e => { if (e.code !== 'EADDRINUSE' || ++tries > 50) throw e; setTimeout(() => server.listen(port, host), 100); });
+server.listen(port, host, () => console.log(`ZalleZa platform stand-in on http://${host}:${port}`));
 // The launcher asks the host to stop by closing its standard input.
 if (process.env.ZALLEZA_LAUNCHER_PARENT) process.stdin.on('end', () => process.exit(0)).resume();

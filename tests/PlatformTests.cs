@@ -13,8 +13,8 @@ public class PlatformTests {
  readonly string origin = StandIn.Start();
 
  // What the approval page's buttons post.
- static Func<string, Task> Consent(string name, bool deny = false) {
-  return async code => (await browser.PostAsync(StandIn.Start() + "/desktop", new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code }, { "name", name }, { "deny", deny ? "1" : "" } }))).EnsureSuccessStatusCode();
+ static Func<string, Task> Consent(string name, bool deny = false, string at = null) {
+  return async code => (await browser.PostAsync((at ?? StandIn.Start()) + "/desktop", new FormUrlEncodedContent(new Dictionary<string, string> { { "code", code }, { "name", name }, { "deny", deny ? "1" : "" } }))).EnsureSuccessStatusCode();
  }
  Platform Connected(bool persist = false) { var p = new Platform(0, persist); p.SetOrigin(origin); return p; }
 
@@ -74,7 +74,7 @@ public class PlatformTests {
  }
 
  [Fact]
- public async Task StartLocalRunsTheStandInWithTheOverriddenNode() {
+ public async Task StartLocalRunsTheStandInAndSelectArenaRestartsItKeepingItsState() {
   Environment.SetEnvironmentVariable("CODEX_TASK_WORKSPACE_NODE", "/usr/bin/node");
   int port = StandIn.FreePort();
   var p = new Platform(port);
@@ -83,6 +83,18 @@ public class PlatformTests {
    StandIn.WaitFor(port);
    Assert.NotEmpty(await p.Servers());
    Assert.False(p.StartLocal()); // already running in this mode
+   await p.Login(Consent("eve", false, p.Origin));
+   await p.SelectArena("vice-beachside-v2"); // restarts the host open to friends
+   Assert.True(p.LanHosting);
+   ArenaReply arena = null;
+   for (int i = 0; arena == null; i++) // until the restarted host answers
+    try { arena = await p.Arena(); } catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
+   Assert.Equal("vice-beachside-v2", arena.activeId);
+   AuditReply audit = await p.Audit();
+   Assert.True(audit.ok == true);
+   Assert.Contains("vice-beachside-v2", audit.game.exe);
+   Assert.True(await p.RefreshIdentity());
+   Assert.Equal("eve", p.Name);
   } finally { p.StopLocal(); }
  }
 
