@@ -421,9 +421,12 @@ namespace ZalleZa {
             if (localPlatform != null && !localPlatform.HasExited)
             {
                 // A host already running in the requested mode is left alone and false is
-                // returned. A mode change stops it and starts a new one.
+                // returned. A mode change stops it and, once it has let go of the port, starts a
+                // new one.
                 if (LanHosting == openToFriends) return false;
+                int old = localPlatform.Id;
                 StopLocal();
+                try { using (Process p = Process.GetProcessById(old)) p.WaitForExit(5000); } catch (ArgumentException) { }
             }
             string directory = AppDomain.CurrentDomain.BaseDirectory;
             if (!File.Exists(Path.Combine(directory, "scripts", "dev.mjs"))) return false;

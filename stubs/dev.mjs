@@ -170,10 +170,7 @@ async function handle(req, res) {
 
 // Changes come only from posts; the state is written in the same turn as the reply, so before the
 // stand-in can see the launcher close its input for a restart.
-const server = http.createServer((req, res) => handle(req, res).then(() => req.method === 'POST' && save()).catch(e => json(res, 400, { error: String(e.message) })));
-// A mode change starts this before the old host has let go of the port, so it tries again for a while.
-let tries = 0;
-server.on('error', e => { if (e.code !== 'EADDRINUSE' || ++tries > 50) throw e; setTimeout(() => server.listen(port, host), 100); });
-server.listen(port, host, () => console.log(`ZalleZa platform stand-in on http://${host}:${port}`));
+http.createServer((req, res) => handle(req, res).then(() => req.method === 'POST' && save()).catch(e => json(res, 400, { error: String(e.message) })))
+  .listen(port, host, () => console.log(`ZalleZa platform stand-in on http://${host}:${port}`));
 // The launcher asks the host to stop by closing its standard input.
 if (process.env.ZALLEZA_LAUNCHER_PARENT) process.stdin.on('end', () => process.exit(0)).resume();

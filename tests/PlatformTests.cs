@@ -86,10 +86,8 @@ public class PlatformTests {
    await p.Login(Consent("eve", false, p.Origin));
    await p.SelectArena("vice-beachside-v2"); // restarts the host open to friends
    Assert.True(p.LanHosting);
-   ArenaReply arena = null;
-   for (int i = 0; arena == null; i++) // until the restarted host answers
-    try { arena = await p.Arena(); } catch (HttpRequestException) when (i < 50) { await Task.Delay(100); }
-   Assert.Equal("vice-beachside-v2", arena.activeId);
+   StandIn.WaitFor(port); // the old host has exited, so this waits for the new one
+   Assert.Equal("vice-beachside-v2", (await p.Arena()).activeId);
    AuditReply audit = await p.Audit();
    Assert.True(audit.ok == true);
    Assert.Contains("vice-beachside-v2", audit.game.exe);
