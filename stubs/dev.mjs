@@ -29,7 +29,7 @@ const users = new Map((saved.users || []).map(u => [u.name, { ...u, favorites: n
 const tokens = new Map(saved.tokens);  // token -> name
 const grants = new Map();    // desktop code -> { challenge, state, name }
 const links = new Map(saved.links);    // link code -> { name, provider }
-const tickets = new Map();   // ticket -> { name, server }
+const tickets = new Map();   // name -> server of the user's latest join ticket
 let activeArena = saved.activeArena || null;
 const save = () => fs.writeFileSync(stateFile, JSON.stringify({ users: [...users.values()].map(u => ({ ...u, favorites: [...u.favorites] })), tokens: [...tokens], links: [...links], activeArena }));
 
@@ -37,7 +37,7 @@ const token = () => crypto.randomBytes(24).toString('hex');
 const tokenOf = req => (/^Bearer (.+)$/.exec(req.headers.authorization || '') || [])[1];
 const userOf = req => tokens.get(tokenOf(req));
 function user(name) {
-  if (!users.has(name)) users.set(name, { id: crypto.createHash('sha256').update(name).digest('hex').slice(0, 12), name, favorites: new Set(), steamLinked: false, discordLinked: false, steamName: '', discordName: '' });
+  if (!users.has(name)) users.set(name, { id: crypto.createHash('sha256').update(name).digest('hex').slice(0, 12), name, favorites: new Set(), joins: {}, steamLinked: false, discordLinked: false, steamName: '', discordName: '' });
   return users.get(name);
 }
 function me(name) {
@@ -47,8 +47,8 @@ function me(name) {
 function directory(name) {
   const u = name && users.get(name);
   return servers.map(s => {
-    const players = [...tickets.values()].filter(t => t.server === s.id).length;
-    return { ...s, ip: host === '0.0.0.0' ? '0.0.0.0' : '127.0.0.1', endpoint: `127.0.0.1:${gamePort}`, players, online: true, favorite: !!u && u.favorites.has(s.id) };
+    const players = [...tickets.values()].filter(id => id === s.id).length;
+    return { ...s, ip: host === '0.0.0.0' ? '0.0.0.0' : '127.0.0.1', endpoint: `127.0.0.1:${gamePort}`, players, online: true, favorite: !!u && u.favorites.has(s.id), recent: u ? u.joins[s.id] || 0 : 0 };
   });
 }
 
@@ -141,6 +141,7 @@ async function handle(req, res) {
     const t = token(); tokens.set(t, g.name);
     return json(res, 200, { token: t, name: g.name });
   }
+  if (route === 'GET /audit') return json(res, 200, { ok: !!activeArena, game: { exe: activeArena ? `arena ${activeArena} on ${host}:${port}` : null } });
   if (route === 'GET /arenas') return json(res, 200, { activeId: activeArena, arenas: ['vice-beachside-v2'] });
   if (route === 'GET /runtime/vise-bundle' || route === 'GET /runtime/vimp-client') {
     const data = zip(path.join(runtime, p.endsWith('vise-bundle') ? 'vise' : 'vimp'));
@@ -157,13 +158,12 @@ async function handle(req, res) {
     return json(res, 200, { url: `/link/${m[1]}?code=${code}` });
   }
   if (route === 'POST /arenas/select') { activeArena = String(body.id); return json(res, 200, { activeId: activeArena }); }
-  if (route === 'GET /audit') return json(res, 200, { ok: !!activeArena, game: { exe: activeArena ? 'arena ' + activeArena + ' on ' + name : null } });
   if ((m = /^POST \/servers\/([^/]+)\/(favorite|join-ticket)$/.exec(route))) {
     const s = servers.find(x => x.id === decodeURIComponent(m[1]));
     if (!s) return json(res, 404, { error: 'unknown server' });
     if (m[2] === 'favorite') { const f = users.get(name).favorites; body.favorite ? f.add(s.id) : f.delete(s.id); return json(res, 200, { favorite: f.has(s.id) }); }
-    const ticket = token(); tickets.set(ticket, { name, server: s.id });
-    return json(res, 200, { url: `ws://127.0.0.1:${gamePort}/world`, ticket, game: s.game, version: 1 });
+    const u = users.get(name); tickets.set(name, s.id); u.joins[s.id] = (u.joins[s.id] || 0) + 1;
+    return json(res, 200, { url: `ws://${new URL('http://' + req.headers.host).hostname}:${gamePort}/world`, ticket: token(), game: s.game, version: 1 });
   }
   return json(res, 404, { error: 'not found' });
 }
