@@ -259,13 +259,22 @@ namespace ZalleZa {
         public static string DefaultOriginFor(string family) { return "http://127.0.0.1:3000"; }
         /// <summary>
         /// Takes a host URL or IP:PORT (any scheme is read as http on the same host and port), makes
-        /// it the origin and reports whether it answers.
+        /// it the origin and reports whether it answers. "connect IP:PORT" is read as IP:PORT, and
+        /// zalleza://connect/ID keeps the origin and reports that server of its directory.
         /// </summary>
-        public Task<Dictionary<string, object>> ConnectDirect(string raw) {
+        public async Task<Dictionary<string, object>> ConnectDirect(string raw) {
+            if (raw.StartsWith("connect ", StringComparison.OrdinalIgnoreCase)) raw = raw.Substring(8).Trim();
+            if (raw.StartsWith("zalleza://connect/", StringComparison.OrdinalIgnoreCase)) {
+                string id = raw.Substring("zalleza://connect/".Length).Trim('/');
+                Server s = Array.Find(await Servers() ?? new Server[0], x => x.id == id);
+                if (s == null) throw new InvalidOperationException("Server " + id + " is not in the directory of " + Origin + ".");
+                Uri at = new Uri("http://" + (s.endpoint ?? new Uri(Origin).Authority));
+                return new Dictionary<string, object> { { "status", "online" }, { "name", s.name }, { "ip", s.ip }, { "port", at.Port }, { "reachable", true } };
+            }
             Uri u = new Uri(raw.Contains("://") ? raw : "http://" + raw);
             SetOrigin((u.Scheme == "https" ? "https://" : "http://") + u.Authority);
             bool reachable = ProbeAvailable();
-            return Task.FromResult(new Dictionary<string, object> { { "status", reachable ? "online" : "offline" }, { "name", Host }, { "ip", Host }, { "port", new Uri(Origin).Port }, { "reachable", reachable } });
+            return new Dictionary<string, object> { { "status", reachable ? "online" : "offline" }, { "name", Host }, { "ip", Host }, { "port", new Uri(Origin).Port }, { "reachable", reachable } };
         }
         /// <summary>
         /// Without a token this runs the desktop sign-in first. The result is the identity refresh.

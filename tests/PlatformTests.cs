@@ -55,6 +55,7 @@ public class PlatformTests {
   Assert.Equal(1, g.version);
   Assert.StartsWith("ws://127.0.0.1:", g.url);
   Assert.EndsWith("/world", g.url);
+  Assert.True((await p.Servers()).First(s => s.id == gta.id).recent > 0); // on the Recent tab
   await Assert.ThrowsAsync<InvalidOperationException>(() => p.Join("no-such-server"));
  }
 
@@ -82,6 +83,7 @@ public class PlatformTests {
   try {
    StandIn.WaitFor(port);
    Assert.NotEmpty(await p.Servers());
+   Assert.False((await p.Audit()).ok == true); // asked signed out, before an arena is selected
    Assert.False(p.StartLocal()); // already running in this mode
    await p.Login(Consent("eve", false, p.Origin));
    await p.SelectArena("vice-beachside-v2"); // restarts the host open to friends
@@ -99,9 +101,12 @@ public class PlatformTests {
  [Fact]
  public async Task DirectConnectMovesTheOriginAndReportsReachability() {
   var p = new Platform(0);
-  var up = await p.ConnectDirect(new Uri(origin).Authority);
+  var up = await p.ConnectDirect("connect " + new Uri(origin).Authority);
   Assert.Equal(origin, p.Origin);
   Assert.Equal(true, up["reachable"]);
+  Assert.Equal("Meridian Sandbox", (await p.ConnectDirect("zalleza://connect/2"))["name"]);
+  await Assert.ThrowsAsync<InvalidOperationException>(() => p.ConnectDirect("zalleza://connect/no-such-server"));
+  Assert.Equal(origin, p.Origin);
   var down = await p.ConnectDirect("gtaivc://127.0.0.1:" + StandIn.FreePort());
   Assert.StartsWith("http://127.0.0.1:", p.Origin);
   Assert.Equal(false, down["reachable"]);
