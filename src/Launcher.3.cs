@@ -694,7 +694,10 @@ namespace ZalleZa
                 content.Children.Add(Gap(summary, 0, 0, 0, 14));
 
                 // installStepTxt, installBarWrap and hint are fields kept across renders rather
-                // than created here. Their current contents appear on each rebuilt ready page.
+                // than created here. Their current contents appear on each rebuilt ready page, so
+                // each is first taken out of the panel of the previous render.
+                foreach (FrameworkElement kept in new FrameworkElement[] { installStepTxt, installBarWrap, hint })
+                    (kept.Parent as Panel)?.Children.Remove(kept);
                 content.Children.Add(Stack(installStepTxt, Gap(installBarWrap, 0, 6, 0, 6)));
                 content.Children.Add(Gap(hint, 0, 4, 0, 0));
             }
