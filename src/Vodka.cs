@@ -46,7 +46,7 @@ namespace ZalleZa {
    BuildFamily=hint; return true;
   }
   public string Executable() { return FileName; }
-  /// <summary>ZalleZa build folder for a runner family and version.</summary>
+  /// <summary>ZalleZa build folder for a runner family and version; InstallClientMods fills it.</summary>
   public static string ManagedFolder(string family,string version) { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"ZalleZa","builds",family,version); }
   static readonly string[] KnownRunnerExes = new string[]{"vodka-launcher.exe","vodka.exe","larp.exe","minixs.exe","victory.exe","darner.exe"};
   public bool CanJoin { get { return !String.IsNullOrEmpty(GameExePath) && File.Exists(GameExePath) && !String.IsNullOrEmpty(RuntimePath) && File.Exists(RuntimePath); } }
@@ -370,6 +370,8 @@ namespace ZalleZa {
     string scriptsDir=Path.Combine(dir,"scripts");
     Directory.CreateDirectory(zallezaMods);
     Directory.CreateDirectory(scriptsDir);
+    // The ZalleZa build folder of this family and version names the runner it was installed for.
+    try { string build=ManagedFolder(BuildFamily,Version); Directory.CreateDirectory(build); File.WriteAllText(Path.Combine(build,"runner.txt"),RuntimePath); } catch(Exception) {}
     string repo=Path.Combine(ZallezaRoot??"","runtime","client-mods");
     int found=0;
     if(Directory.Exists(repo)) {
