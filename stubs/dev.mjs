@@ -25,7 +25,7 @@ const servers = [
 ];
 const stateFile = path.join(os.tmpdir(), `zalleza-stand-in-${port}.json`);
 const saved = fs.existsSync(stateFile) ? JSON.parse(fs.readFileSync(stateFile, 'utf8')) : {};
-const users = new Map((saved.users || []).map(u => [u.name, { ...u, favorites: new Set(u.favorites) }])); // name -> user
+const users = new Map((saved.users || []).map(u => [u.name, { joins: {}, ...u, favorites: new Set(u.favorites) }])); // name -> user
 const tokens = new Map(saved.tokens);  // token -> name
 const grants = new Map();    // desktop code -> { challenge, state, name }
 const links = new Map(saved.links);    // link code -> { name, provider }
