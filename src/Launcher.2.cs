@@ -451,12 +451,13 @@ namespace ZalleZa
             if (args.Length >= 1 && args[0].StartsWith("zalleza://connect/", StringComparison.OrdinalIgnoreCase))
             {
                 string linkTarget = args[0].Substring("zalleza://connect/".Length).Trim('/');
-                // The work waits for Loaded so that alerts have a window to own them, and then for
-                // the runner that the boot or setup loads and the home page's fetch. It fetches
-                // with start allowed, matches a server by its id text and joins it. With no match
-                // nothing happens, and errors go through Safe.
+                // The work waits for Loaded so that alerts have a window to own them, and then until
+                // the home page is shown with its runner (on a first run, once setup has finished
+                // installing) and its fetch has ended. It fetches with start allowed, matches a
+                // server by its id text and joins it. With no match nothing happens, and errors go
+                // through Safe.
                 launcher.Loaded += async delegate {
-                    while (launcher.vodka == null || launcher.fetching) await Task.Delay(200);
+                    while (launcher.vodka == null || !launcher.showingList || launcher.fetching) await Task.Delay(200);
                     await launcher.Safe(async delegate {
                         await launcher.Fetch(true);
                         // A null servers array is treated as empty, so the match simply finds
