@@ -149,6 +149,11 @@ namespace ZalleZa {
         /// writes to it from the receive loop.
         /// </summary>
         readonly object bridgeLock = new object();
+        /// <summary>
+        /// Lets one send at a time onto the socket: the accept loop forwards lines from a pool
+        /// thread while the UI thread sends pings, commands and sync messages.
+        /// </summary>
+        readonly SemaphoreSlim sendGate = new SemaphoreSlim(1, 1);
         int bridgePort;
 
         public Action<bool> OnGameRunningChanged;
@@ -853,7 +858,8 @@ namespace ZalleZa {
                             // are dropped, not buffered.
                             if (msg.Length <= 0 || msg.Length > 2048 || socket.State != WebSocketState.Open) continue;
                             var data = Encoding.UTF8.GetBytes(msg);
-                            await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, cancel.Token);
+                            await sendGate.WaitAsync(cancel.Token);
+                            try { await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, cancel.Token); } finally { sendGate.Release(); }
                         }
                     }
                 } catch { }
@@ -881,12 +887,13 @@ namespace ZalleZa {
         }
 
         /// <summary>
-        /// Serializes with the shared JavaScriptSerializer and sends one complete text frame.
-        /// Callers see failures through the returned task.
+        /// Serializes with the shared JavaScriptSerializer and sends one complete text frame once
+        /// no other send is in flight. Callers see failures through the returned task.
         /// </summary>
-        Task Send(object msg) {
+        async Task Send(object msg) {
             var data = Encoding.UTF8.GetBytes(json.Serialize(msg));
-            return socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, cancel.Token);
+            await sendGate.WaitAsync(cancel.Token);
+            try { await socket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, cancel.Token); } finally { sendGate.Release(); }
         }
 
         /// <summary>
