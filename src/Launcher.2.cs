@@ -90,7 +90,7 @@ namespace ZalleZa
                     var fav = Btn(featured.favorite ? "♥" : "♡", delegate { ToggleFavorite(featured); }, false);
                     fav.Foreground = B(featured.favorite ? Accent : White); fav.MinWidth = 42;
                     var viewInfo = Btn("View Server", delegate { ServerDetails(featured); }, false); viewInfo.MinWidth = 110;
-                    var joinFeatured = Btn("Connect", delegate { Join(featured); }, true);
+                    var joinFeatured = Btn("Connect", async delegate { await Safe(() => Join(featured)); }, true);
                     // Connect is enabled only for an online server with a free slot (players
                     // strictly below capacity) when the runner reports CanJoin. A 32 / 32 server
                     // stays disabled.
@@ -200,7 +200,7 @@ namespace ZalleZa
                 var fav = Btn(v.favorite ? "♥" : "♡", delegate { ToggleFavorite(v); }, false); fav.ToolTip = "Favorite";
                 fav.Foreground = B(v.favorite ? Accent : White); fav.Padding = M(10, 4, 10, 5); fav.MinHeight = 32;
                 var viewInfo = Btn("Details", delegate { ServerDetails(v); }, false); viewInfo.Padding = M(12, 4, 12, 5); viewInfo.MinHeight = 32;
-                var join = Btn("Connect", delegate { Join(v); }, true);
+                var join = Btn("Connect", async delegate { await Safe(() => Join(v)); }, true);
                 // This uses the same join rule as the featured card: online, below capacity, and
                 // CanJoin.
                 join.IsEnabled = v.online && v.players < v.capacity && vodka.CanJoin;
@@ -590,19 +590,19 @@ namespace ZalleZa
 
                             string normalized = Vodka.Normalize(raw);
                             Vodka inspected = Vodka.Inspect(normalized);
-                            if ((inspected.BuildFamily == "vodka" && !string.IsNullOrWhiteSpace(vodka.ConfigPath))
+                            if ((inspected.BuildFamily == "vodka" && vodka != null && !string.IsNullOrWhiteSpace(vodka.ConfigPath))
                                 || (inspected.BuildFamily != "victory" && inspected.BuildFamily != "darner"
                                     && inspected.Version == "1.0.1.3"
                                     && (normalized.ToLowerInvariant().Contains("modded") || normalized.ToLowerInvariant().Contains("copy")
                                         || inspected.BuildFamily == "larp"
-                                        || (!string.IsNullOrWhiteSpace(vodka.ConfigPath) && File.Exists(vodka.ConfigPath))))
+                                        || (vodka != null && !string.IsNullOrWhiteSpace(vodka.ConfigPath) && File.Exists(vodka.ConfigPath))))
                                 )
                             {
                                 // Yes keeps the chosen runner. No switches to vodka-launcher.exe
                                 // in the same folder, but only when victory.exe is also there, and
                                 // otherwise stops with an alert.
                                 if (ThemedBox.Confirm(this, "ZalleZa",
-                                        vodka.BuildFamily.ToUpperInvariant() + " 1.0.1.3 is detected. Use the normal official mod flow instead?\n\n"
+                                        (vodka ?? inspected).BuildFamily.ToUpperInvariant() + " 1.0.1.3 is detected. Use the normal official mod flow instead?\n\n"
                                         + "Choose Yes for the official Fanty/Vodka setup.\n"
                                         + "Choose No if this folder is a VIctory host overlay.",
                                         "Yes", "No", success: false))
@@ -628,7 +628,7 @@ namespace ZalleZa
 
                             // The old-config check runs only for a vodka-family pick while a
                             // config path is known, and only when that file exists.
-                            string cfgCheck = inspected.BuildFamily == "vodka" && !string.IsNullOrWhiteSpace(vodka.ConfigPath) ? vodka.ConfigPath : null;
+                            string cfgCheck = inspected.BuildFamily == "vodka" && vodka != null && !string.IsNullOrWhiteSpace(vodka.ConfigPath) ? vodka.ConfigPath : null;
                             if (!string.IsNullOrWhiteSpace(cfgCheck) && File.Exists(cfgCheck))
                             {
                                 bool oldMod = Vodka.IsOldModdedConfig(cfgCheck);
