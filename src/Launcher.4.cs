@@ -247,7 +247,7 @@ namespace ZalleZa
             if (activeSession != null && activeSession.id != sessionId.Text.Trim().ToUpper())
                 ConfirmLeaveTransfer(async (_s, _e) =>
                 {
-                    await Join(server);
+                    await Safe(() => Join(server));
                 });
             else await Join(server);
         }

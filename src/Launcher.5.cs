@@ -153,7 +153,7 @@ namespace ZalleZa
 
             public async void OnJoin()
             {
-                await Filter.Owner.Join(v);
+                await Filter.Owner.Safe(() => Filter.Owner.Join(v));
             }
 
             public async Task ToggleFavorite()

@@ -86,7 +86,7 @@ public partial class Launcher : View {
             // current list. The join is dropped if that server is gone or no runner is loaded.
             var server = servers.FirstOrDefault(x => string.Equals(x.id, targetId, StringComparison.OrdinalIgnoreCase));
             if (server == null || vodka == null) return;
-            await Join(server);
+            await Safe(() => Join(server));
         };
     }
     async Task RunSelfTest(string file, string dir) {

@@ -57,7 +57,7 @@ namespace ZalleZa
 
         private async void RefreshQuickSetupAsync()
         {
-            await api.RefreshIdentity();
+            await Safe(api.RefreshIdentity);
             RenderQuickSetup(false);
         }
 
