@@ -1,6 +1,6 @@
 /*
  * Opens a WebSocket to the game world, sends a join message with the ticket, then loops receiving
- * JSON messages until cancelled or an error arrives. A "welcome" message stores the player's id
+ * JSON messages until cancelled, closed or an error arrives. A "welcome" message stores the player's id
  * and starts the input timer; each "state" message is kept and redrawn onto the canvas. Input and
  * Play share one socket, serializer and cancellation source, so input is only sent once the timer
  * is started after welcome. Closing the window stops the timer, cancels pending calls and aborts
@@ -45,7 +45,7 @@ try{socket.Options.Proxy=null;
 using(var health=new CancellationTokenSource(6000))await socket.ConnectAsync(uri,health.Token);
 // Fragments are appended into one 16384-byte buffer until EndOfMessage; a message that fills it
 // throws.
-await Send(new{type="join",ticket=pass.ticket,version=1});var data=new byte[16384];while(!cancel.IsCancellationRequested){int at=0;while(true){if(at>=data.Length)throw new InvalidOperationException();var result=await socket.ReceiveAsync(new ArraySegment<byte>(data,at,data.Length-at),cancel.Token);if(result.MessageType==WebSocketMessageType.Close)break;at+=result.Count;if(result.EndOfMessage)break;}
+await Send(new{type="join",ticket=pass.ticket,version=1});var data=new byte[16384];while(!cancel.IsCancellationRequested){int at=0;while(true){if(at>=data.Length)throw new InvalidOperationException();var result=await socket.ReceiveAsync(new ArraySegment<byte>(data,at,data.Length-at),cancel.Token);if(result.MessageType==WebSocketMessageType.Close)return;at+=result.Count;if(result.EndOfMessage)break;}
 // If the window isn't visible and nothing was cancelled, a failure is rethrown to the caller;
 // otherwise it reads "Connection lost". Afterwards, a status with "/" (the Paint text) becomes
 // "Disconnected".
