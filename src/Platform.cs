@@ -134,8 +134,8 @@ namespace ZalleZa {
             if (entry != null && entry.ContainsKey("token") && !String.IsNullOrEmpty(entry["token"]))
             {
                 http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", entry["token"]);
-                // Only the bearer header and the name are restored here. Link flags stay as they
-                // are until a refresh runs.
+                // Only the bearer header and the name are restored here. Link flags stay cleared
+                // until a refresh runs.
                 Name = entry.ContainsKey("name") ? entry["name"] : null;
             }
         }
@@ -204,7 +204,7 @@ namespace ZalleZa {
             // before the scheme check.
             Uri u = new Uri(url.Trim().TrimEnd('/'));
             if ((u.Scheme != "http" && u.Scheme != "https") || !String.IsNullOrEmpty(u.UserInfo)) throw new InvalidDataException("Invalid server URL.");
-            Origin = u.GetLeftPart(UriPartial.Authority); Name = null; http.DefaultRequestHeaders.Authorization = null;
+            Origin = u.GetLeftPart(UriPartial.Authority); ApplyUserInfo(null); http.DefaultRequestHeaders.Authorization = null;
             LoadSavedSession();
         }
         /// <summary>
@@ -437,6 +437,8 @@ namespace ZalleZa {
                 StopLocal();
                 try { using (Process p = Process.GetProcessById(old)) p.WaitForExit(5000); } catch (ArgumentException) { }
             }
+            // A host that has exited on its own is released before the new one takes its place.
+            else StopLocal();
             string directory = AppDomain.CurrentDomain.BaseDirectory;
             if (!File.Exists(Path.Combine(directory, "scripts", "dev.mjs"))) return false;
             string node = FindNode();
