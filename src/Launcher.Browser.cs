@@ -149,7 +149,7 @@ namespace ZalleZa
 
             if (rows == null) return;
             rows.Children.Clear();
-            // The trimmed search text is compared as typed against the Ix forms of name, ip and
+            // The trimmed search text is compared as typed against the Searchable forms of name, ip and
             // description.
             string query = search != null ? search.Text.Trim() : "";
             // A query that starts with ">" counts as empty, so every online server is listed.
@@ -158,7 +158,7 @@ namespace ZalleZa
             // An empty query matches every server. Otherwise one hit in name, ip or description is
             // enough.
             IEnumerable<Server> filtered = connectedServers.Where(s =>
-                query.Length == 0 || Ix(s.name).Contains(query) || Ix(s.ip).Contains(query) || Ix(s.description).Contains(query));
+                query.Length == 0 || Searchable(s.name).Contains(query) || Searchable(s.ip).Contains(query) || Searchable(s.description).Contains(query));
             // The tab filter (favorites, recent, boosted) is ServerFilter's; its name test passes with an empty query.
             filtered = filtered.Where(new ServerFilter { Owner = this, query = "" }.Matches);
 

@@ -53,8 +53,8 @@ namespace ZalleZa
 
         private async void AccountPanel(object s, MouseButtonEventArgs e)
         {
-            bz account = new bz();
-            account.wh = this;
+            AccountMenu account = new AccountMenu();
+            account.Owner = this;
             // The checks run in order: no name leads to sign-in, then unlinked identities lead to
             // linking, and only a ready account opens the menu. If either prompt returns false,
             // the handler stops.
@@ -78,8 +78,8 @@ namespace ZalleZa
                 // The window is stored on the helper so that its sign-out callback can close it.
                 account.menu = menu;
 
-                Button manage = Btn("Manage Steam & Discord on Website", account.wi, true);
-                Button logout = Btn("Sign out", account.wj, false);
+                Button manage = Btn("Manage Steam & Discord on Website", account.ManageOnWebsite, true);
+                Button logout = Btn("Sign out", account.SignOut, false);
 
                 account.menu.Content = new Border
                 {
@@ -96,21 +96,21 @@ namespace ZalleZa
             }
         }
 
-        private sealed partial class bz
+        private sealed partial class AccountMenu
         {
-            public async Task wk()
+            public async Task SignOutAsync()
             {
-                await wh.api.Logout();
-                wh.RefreshCurrentView();
-                await wh.Fetch(false);
+                await Owner.api.Logout();
+                Owner.RefreshCurrentView();
+                await Owner.Fetch(false);
             }
 
-            public async void wj()
+            public async void SignOut()
             {
                 // The menu closes first, then sign-out runs through Safe. Sign-out refreshes the
                 // current view and refetches the list.
                 menu.Close();
-                await wh.Safe(wk);
+                await Owner.Safe(SignOutAsync);
             }
         }
 
@@ -118,10 +118,6 @@ namespace ZalleZa
         {
             public string query;
             public Launcher Owner;
-
-            public ServerFilter()
-            {
-            }
 
             public bool Matches(Server x)
             {
@@ -136,10 +132,6 @@ namespace ZalleZa
         {
             public ServerFilter Filter;
             public Server v;
-
-            public ServerCard()
-            {
-            }
 
             public async void OnFavorite()
             {
@@ -162,18 +154,14 @@ namespace ZalleZa
                 if (!await Filter.Owner.Login()) return;
                 // The request sends the negation of the current flag, so a favorite sends false.
                 // The following fetch reloads the list so the change shows.
-                await Filter.Owner.api.Request<object>("/servers/" + v.id + "/favorite", new bj<bool>(!v.favorite));
+                await Filter.Owner.api.Request<object>("/servers/" + v.id + "/favorite", new FavoriteFlag<bool>(!v.favorite));
                 await Filter.Owner.Fetch(false);
             }
         }
-        private sealed partial class ck
+        private sealed partial class ServerRow
         {
             public ServerFilter Filter;
             public Server v;
-
-            public ck()
-            {
-            }
 
             /// <summary>
             /// This overload's parameters let it serve directly as a mouse event handler, while
@@ -192,7 +180,7 @@ namespace ZalleZa
             public async Task ToggleFavorite()
             {
                 if (!await Filter.Owner.Login()) return;
-                await Filter.Owner.api.Request<object>("/servers/" + v.id + "/favorite", new bj<bool>(!v.favorite));
+                await Filter.Owner.api.Request<object>("/servers/" + v.id + "/favorite", new FavoriteFlag<bool>(!v.favorite));
                 await Filter.Owner.Fetch(false);
             }
         }
