@@ -111,14 +111,14 @@ namespace ZalleZa
             }
             catch { }
 
-            string vodScan = (old.Length >= 2) ? old[0] : Vodka.DetectDefaultVodka();
-            string dGame = (old.Length >= 3) ? old[2] : Vodka.DetectDefaultGame();
+            string savedRunner = (old.Length >= 2) ? old[0] : Vodka.DetectDefaultVodka();
+            string savedGame = (old.Length >= 3) ? old[2] : Vodka.DetectDefaultGame();
             if (old.Length >= 2)
             {
-                Setup(vodScan, dGame, false);
+                Setup(savedRunner, savedGame, false);
                 await SelectPath(old[1], false);
             }
-            else Setup(vodScan, dGame, true);
+            else Setup(savedRunner, savedGame, true);
         }
 
         private static bool IsGta6Server(Server x)
@@ -176,8 +176,8 @@ namespace ZalleZa
                     {
                         if (p.Id == myPid)
                             continue;
-                        string otoName = p.MainModule.FileName;
-                        if (!String.Equals(myPath, otoName, ic))
+                        string otherPath = p.MainModule.FileName;
+                        if (!String.Equals(myPath, otherPath, ic))
                         {
                             pathsMatch = false;
                             break;

@@ -135,10 +135,9 @@ namespace ZalleZa {
                     // Relative paths are joined to api.Origin, so "/media/x.mp4" becomes Origin +
                     // "/media/x.mp4". Any value starting with "http", in any letter case, is used
                     // as is.
-                    string lu = server.loadingMediaUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
+                    transitionUrl = server.loadingMediaUrl.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                         ? server.loadingMediaUrl
                         : api.Origin + server.loadingMediaUrl;
-                    transitionUrl = lu;
                 }
                 // The launcher's native window handle is handed to the session as the parent for
                 // the embedded screen.

@@ -64,7 +64,7 @@ namespace ZalleZa {
   static string CleanPath(string input) { string t=(input ?? "").Trim().Trim('"'); if(t.Length<3||t[1]!=':'||t[2]!='\\'&&t[2]!='/'||t.Substring(2).Contains(":"))throw new InvalidDataException(); return Path.GetFullPath(t); }
   /// <summary>Filesystem-safe file name component (no path separators).</summary>
   public static string SanitizeFileWord(string name) { if(String.IsNullOrWhiteSpace(name))return "player"; System.Text.StringBuilder b=new System.Text.StringBuilder(); foreach(char ch in name.Trim()){ if(Char.IsLetterOrDigit(ch)||ch=='-'||(ch=='_'))b.Append(ch);} return b.Length>0?b.ToString():"player"; }
-  public static string Normalize(string input) { string file=CleanPath(input); if(Directory.Exists(file)){ string[] dirs=new string[]{file,Path.Combine(file,"vodka-win64"),Path.Combine(file,"bin"),Path.Combine(file,"target","release")}; foreach(string d in dirs){ if(!Directory.Exists(d))continue; foreach(string son in KnownRunnerExes){ string c=Path.Combine(d,son); if(File.Exists(c))return c; } } file=Path.Combine(file,"vodka-launcher.exe"); }
+  public static string Normalize(string input) { string file=CleanPath(input); if(Directory.Exists(file)){ string[] dirs=new string[]{file,Path.Combine(file,"vodka-win64"),Path.Combine(file,"bin"),Path.Combine(file,"target","release")}; foreach(string d in dirs){ if(!Directory.Exists(d))continue; foreach(string exe in KnownRunnerExes){ string c=Path.Combine(d,exe); if(File.Exists(c))return c; } } file=Path.Combine(file,"vodka-launcher.exe"); }
   string fileName=Path.GetFileName(file); if(!KnownRunnerExes.Any(x=>String.Equals(fileName,x,StringComparison.OrdinalIgnoreCase)))throw new InvalidDataException(); return file; }
   public static string NormalizeGame(string input) { string file=CleanPath(input); if(Directory.Exists(file))file=Path.Combine(file,"game_scarlett_master.exe"); if(!String.Equals(Path.GetFileName(file),"game_scarlett_master.exe",StringComparison.OrdinalIgnoreCase))throw new InvalidDataException(); return file; }
   // Paths are composed from the user's Desktop.
@@ -430,7 +430,7 @@ namespace ZalleZa {
     string dir=Path.GetDirectoryName(RuntimePath);
     string zalleza=Path.Combine(dir,"mods","zalleza");
     Directory.CreateDirectory(zalleza);
-    string mp=(String.IsNullOrEmpty(pedModel)||String.Equals(pedModel,"a_m_y_skater_01",StringComparison.OrdinalIgnoreCase))?"a_m_m_aa_bigshot_beachpop_mixed_high_00":pedModel;
+    string ped=(String.IsNullOrEmpty(pedModel)||String.Equals(pedModel,"a_m_y_skater_01",StringComparison.OrdinalIgnoreCase))?"a_m_m_aa_bigshot_beachpop_mixed_high_00":pedModel;
     string ini=Path.Combine(zalleza,"zalleza_client.ini");
     var iniLines=new string[]{
      "[ZalleZa]",
@@ -441,7 +441,7 @@ namespace ZalleZa {
      "bridge_port="+bridgePort,
      "server_name="+serverName??"",
      "player_name="+playerName??"",
-     "ped_model="+mp,
+     "ped_model="+ped,
      "spawn_x="+x.ToString(System.Globalization.CultureInfo.InvariantCulture),
      "spawn_y="+y.ToString(System.Globalization.CultureInfo.InvariantCulture),
      "spawn_z="+z.ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -458,7 +458,7 @@ namespace ZalleZa {
      {"bridge_port",bridgePort},
      {"server_name",serverName??""},
      {"player_name",playerName??""},
-     {"ped_model",mp},
+     {"ped_model",ped},
      {"spawn_x",x},
      {"spawn_y",y},
      {"spawn_z",z},
@@ -564,8 +564,8 @@ namespace ZalleZa {
     // Copy the user's settings.
     try {
       string userSettings=Path.Combine(userPlayerData,"settings.ini");
-      string _err=Path.Combine(playerDataRoot,"settings.ini");
-      if(File.Exists(userSettings))File.Copy(userSettings,_err,true);
+      string ourSettings=Path.Combine(playerDataRoot,"settings.ini");
+      if(File.Exists(userSettings))File.Copy(userSettings,ourSettings,true);
       string userInis=Path.Combine(userPlayerData,"storage","settings","settings.xml");
       string ourInis=Path.Combine(playerDataRoot,"storage","settings","settings.xml");
       if(File.Exists(userInis)) {
@@ -660,7 +660,7 @@ namespace ZalleZa {
     if(Directory.Exists(cacheDir))psi.EnvironmentVariables["LARP_CACHE_DIR"]=cacheDir;
 
     if(vimpMode) {
-      try{var _bs=Path.Combine(saveDir,"boot-state.txt");if(File.Exists(_bs))File.Delete(_bs);var _log=Path.Combine(saveDir,"zalleza-fastboot.log");if(File.Exists(_log))File.Delete(_log);}catch(Exception){}
+      try{var bootState=Path.Combine(saveDir,"boot-state.txt");if(File.Exists(bootState))File.Delete(bootState);var fastbootLog=Path.Combine(saveDir,"zalleza-fastboot.log");if(File.Exists(fastbootLog))File.Delete(fastbootLog);}catch(Exception){}
       psi.EnvironmentVariables["LARP_MP"]="0";
       psi.EnvironmentVariables["LARP_MOUSE_RAW_THREAD"]="0";
       psi.EnvironmentVariables["LARP_LMB_MELEE"]="1";
@@ -689,7 +689,7 @@ namespace ZalleZa {
     { string cards=DictStr(launch,"cardBudget"); if(!String.IsNullOrEmpty(cards))psi.EnvironmentVariables["LARP_CARD_BUDGET"]=cards; }
     { string mips=DictStr(launch,"keptMipsMb"); if(!String.IsNullOrEmpty(mips))psi.EnvironmentVariables["LARP_KEPT_MIPS_MB"]=mips; }
     { string mipBias=DictStr(launch,"mipBias"); if(!String.IsNullOrEmpty(mipBias))psi.EnvironmentVariables["LARP_MIP_BIAS"]=mipBias; }
-    { string dsc=DictStr(launch,"dstorageCacheGb"); if(!String.IsNullOrEmpty(dsc))psi.EnvironmentVariables["LARP_DSTORAGE_CACHE_GB"]=dsc; }
+    { string cacheGb=DictStr(launch,"dstorageCacheGb"); if(!String.IsNullOrEmpty(cacheGb))psi.EnvironmentVariables["LARP_DSTORAGE_CACHE_GB"]=cacheGb; }
 
     bool? ultra=DictBool(launch,"ultrawide"); if(ultra==true)psi.EnvironmentVariables["LARP_ULTRAWIDE"]="1";
     bool? tear=DictBool(launch,"allowTearing"); if(tear.HasValue)psi.EnvironmentVariables["LARP_ALLOW_TEARING"]=tear.Value?"1":"0";
