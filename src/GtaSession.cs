@@ -701,7 +701,7 @@ namespace ZalleZa {
                             if (content.IndexOf("freeroam: server", StringComparison.OrdinalIgnoreCase) >= 0 || content.IndexOf("welcome: we are player", StringComparison.OrdinalIgnoreCase) >= 0) {
                                 vimpConnectedSeen = true;
                                 bridgeStatus.Text = "ZalleZa Multiplayer connected (" + vimpEndpoint + ")";
-                                bridgeStatus.Foreground = B("#4ADE95");
+                                bridgeStatus.Foreground = B(Green);
                                 SetProgress(0.92, "Connected to " + serverName + "…", "Spawning directly into Vice City…");
                             }
                         }
@@ -712,7 +712,7 @@ namespace ZalleZa {
                                 vimpSpawnedSeen = true;
                                 ReleaseLoadingCover(true);
                                 bridgeStatus.Text = "ZalleZa Multiplayer live (" + vimpEndpoint + ")";
-                                bridgeStatus.Foreground = B("#4ADE95");
+                                bridgeStatus.Foreground = B(Green);
                                 SetProgress(1.0, "●  Live in Vice City (ZalleZa)", "T Chat · N Voice · F3 Players · F2 Settings · F8 Console · /respawn");
                             }
                         }
@@ -726,7 +726,7 @@ namespace ZalleZa {
                         vimpSpawnedSeen = true;
                         ReleaseLoadingCover(true);
                         bridgeStatus.Text = "ZalleZa Multiplayer live (" + vimpEndpoint + ")";
-                        bridgeStatus.Foreground = B("#4ADE95");
+                        bridgeStatus.Foreground = B(Green);
                         SetProgress(1.0, "●  Live in Vice City (ZalleZa)", "T Chat · N Voice · F3 Players · F2 Settings · F8 Console · /respawn");
                     }
                     // Returns here so the storage-file path never runs for an external server.
@@ -759,7 +759,7 @@ namespace ZalleZa {
                 if (ready) {
                     ReleaseLoadingCover(true);
                     bridgeStatus.Text = "VISE live sync active (seq #" + seq + ")";
-                    bridgeStatus.Foreground = B("#4ADE95");
+                    bridgeStatus.Foreground = B(Green);
                     SetProgress(1.0, "●  In-Game Live 3D Sync Active (GTA VI)", "Press F5 for Quick HUD · F6 for Jobs · F7 for Owner Admin Menu");
                 } else {
                     SetProgress(0.95, "Entering Vice City freeroam…", "Bypassing story mode & spawning your citizen ped…");
@@ -1031,7 +1031,7 @@ namespace ZalleZa {
                         me = message.id;
                         if (!headless) {
                             syncStatus.Text = "●  Connected to SixSync (" + (message.server ?? serverName) + ")";
-                            syncStatus.Foreground = B("#4ADE95");
+                            syncStatus.Foreground = B(Green);
                             SetProgress(0.35, "Connected to " + (message.server ?? serverName), "Loading SixCore freeroam profile & launching GTA VI…");
                             launchBtn.IsEnabled = true;
                             pingTimer.Start(); await SendPing();
@@ -1078,7 +1078,7 @@ namespace ZalleZa {
                     } else if (message.type == "error") {
                         // An error message ends the loop without throwing, so the status shows the
                         // server's reason, not Connection lost.
-                        if (!headless) { syncStatus.Text = "Disconnected: " + message.error; syncStatus.Foreground = B("#FFC36C"); }
+                        if (!headless) { syncStatus.Text = "Disconnected: " + message.error; syncStatus.Foreground = B(Gold); }
                         break;
                     }
                 }
@@ -1087,7 +1087,7 @@ namespace ZalleZa {
                 // Headless probes rethrow unless cancelled. The normal mode only shows the loss,
                 // and does so only if the session has not closed.
                 if (headless && !cancel.IsCancellationRequested) throw new InvalidOperationException("GTA VI native probe", error);
-                if (!closed) { syncStatus.Text = "Connection lost"; syncStatus.Foreground = B("#FFC36C"); }
+                if (!closed) { syncStatus.Text = "Connection lost"; syncStatus.Foreground = B(Gold); }
             }
             finally { pingTimer.Stop(); }
         }

@@ -268,12 +268,12 @@ namespace ZalleZa
                 bool logged = false;
                 // A failed account lookup counts as not signed in and leads to the error on the
                 // next line.
-                try { var s = await api.SixId(); logged = s.authenticated == true && !string.IsNullOrWhiteSpace((string)s.sixId); } catch { }
+                try { var s = await api.SixId(); logged = s.authenticated == true && !string.IsNullOrWhiteSpace(s.sixId); } catch { }
                 if (!logged) throw new InvalidOperationException("Connect your SIX ID before exposing the game.\n\nOpen Identity in the sidebar and tap Connect SIX ID, then try again.");
                 string arena = null;
                 // If the Arena call throws, arena stays null and the check below stops with the
                 // open-an-arena message.
-                try { arena = ((string)(await api.Arena()).activeId) ?? "vice-beachside-v2"; } catch { }
+                try { arena = (await api.Arena()).activeId ?? "vice-beachside-v2"; } catch { }
                 if (string.IsNullOrWhiteSpace(arena)) throw new InvalidOperationException("Open an arena from the arena library before exposing the game.");
                 await api.SelectArena(arena);
             }
@@ -408,7 +408,7 @@ namespace ZalleZa
                 ThemedBox.Alert(this, "ZalleZa", "Open the latest ZalleZa simulation folder first.");
                 return;
             }
-            ThemedBox.Alert(this, "ZalleZa", "Identity checked:\n" + (string)r.game.exe + "\nOpen ZalleZa Mod to play.");
+            ThemedBox.Alert(this, "ZalleZa", "Identity checked:\n" + r.game.exe + "\nOpen ZalleZa Mod to play.");
         }
 
 

@@ -73,7 +73,7 @@ namespace ZalleZa
                 menu.Width = 420; menu.Height = 260;
                 menu.WindowStartupLocation = WindowStartupLocation.CenterOwner;
                 menu.Owner = this;
-                menu.Background = B("#09090D"); menu.Foreground = B("#FAFAFA");
+                menu.Background = B(Night); menu.Foreground = B(White);
                 menu.ResizeMode = ResizeMode.NoResize;
                 // The window is stored on the helper so that its sign-out callback can close it.
                 account.menu = menu;
@@ -85,10 +85,10 @@ namespace ZalleZa
                 {
                     Padding = M(22, 0, 0, 0),
                     Child = Stack(
-                        Txt(api.Name, 20, "#FAFAFA", true),
-                        Gap(Txt("Steam: " + (api.SteamLinked ? api.SteamName + " (Linked)" : "Not linked"), 13, api.SteamLinked ? "#4ADE95" : "#FFC36C", false), 0, 10, 0, 0),
-                        Gap(Txt("Discord: " + (api.DiscordLinked ? api.DiscordName + " (Linked)" : "Not linked"), 13, api.DiscordLinked ? "#4ADE95" : "#FFC36C", false), 0, 6, 0, 0),
-                        Gap(Row(manage, Gap<Button>(logout, 10, 0, 0, 0)), 0, 18, 0, 0)
+                        Txt(api.Name, 20, White, true),
+                        Gap(Txt("Steam: " + (api.SteamLinked ? api.SteamName + " (Linked)" : "Not linked"), 13, api.SteamLinked ? Green : Gold, false), 0, 10, 0, 0),
+                        Gap(Txt("Discord: " + (api.DiscordLinked ? api.DiscordName + " (Linked)" : "Not linked"), 13, api.DiscordLinked ? Green : Gold, false), 0, 6, 0, 0),
+                        Gap(Row(manage, Gap(logout, 10, 0, 0, 0)), 0, 18, 0, 0)
                     )
                 };
                 // ShowDialog blocks this handler until the modal window closes.

@@ -32,7 +32,7 @@ try{
 if(!qa&&showProgress&&installBarWrap!=null){SetInstallProgress(0.16,"Step 1/4 · Verifying GTA VI 1.0.2.1 & Vodka runtime…");await Task.Delay(200);}
 var result=await Task.Run(()=>Vodka.Inspect(input,string.IsNullOrWhiteSpace(gameInput)?null:gameInput));
 // A stamp that differs from the previous one stops the run, and finally still unlocks the inputs.
-if(previous!=null&&previous!=result.Stamp){hint.Text="Files changed. Review the path before continuing.";hint.Foreground=B("#FFC36C");return;}
+if(previous!=null&&previous!=result.Stamp){hint.Text="Files changed. Review the path before continuing.";hint.Foreground=B(Gold);return;}
 if(!qa){
 if(result.NeedsVimpClient()){
 if(showProgress&&installBarWrap!=null)SetInstallProgress(0.22,"Step 2/4 · Installing ZalleZa multiplayer engine…");
@@ -57,7 +57,7 @@ if(qa)ListPage();else HomePage();await Fetch(true);
 if(qa&&File.Exists(input))throw;
 if(installBarWrap!=null){installBarWrap.Visibility=Visibility.Collapsed;if(installStepTxt!=null)installStepTxt.Text="";}
 hint.Text=ex is UnauthorizedAccessException?"Check permissions for this file or settings folder.":"Select a valid vodka-launcher.exe next to vodka.exe (and valid GTA VI folder if specified).";
-hint.Foreground=B("#FFC36C");
+hint.Foreground=B(Gold);
 }finally{checking=false;next.IsEnabled=true;path.IsReadOnly=false;if(gamePath!=null)gamePath.IsReadOnly=false;}
 }
 }

@@ -38,7 +38,7 @@ public partial class Launcher : View {
             if (api.Name == null) await api.Login(null);
             else api.Browser("/account");
             await api.RefreshIdentity();
-        } catch (Exception error) { hint.Text = error.Message; hint.Foreground = B("#FFC36C"); }
+        } catch (Exception error) { hint.Text = error.Message; hint.Foreground = B(Gold); }
         finally { setupAuthBusy = false; RenderQuickSetup(false); }
     }
     Action SetupNext(bool runnerOk, bool gameOk) {
@@ -51,7 +51,7 @@ public partial class Launcher : View {
             }
             if (vodka != null) { StopSetupAuthTimer(); HomePage(); return; }
             hint.Text = "Select your runner folder and GTA VI folder first to enter ZalleZa.";
-            hint.Foreground = B("#FFC36C");
+            hint.Foreground = B(Gold);
         };
     }
     void DirectorySelectionChanged(object s, TextChangedEventArgs e) {

@@ -28,21 +28,21 @@ namespace ZalleZa {
             RefreshCurrentView();
             if (api.SteamLinked && api.DiscordLinked) return true;
 
-            var dlg = new Window { Title = "ZalleZa  /  Steam & Discord Required", Width = 540, Height = 360, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = B("#09090D"), Foreground = B("#FAFAFA"), ResizeMode = ResizeMode.NoResize };
+            var dlg = new Window { Title = "ZalleZa  /  Steam & Discord Required", Width = 540, Height = 360, WindowStartupLocation = WindowStartupLocation.CenterOwner, Owner = this, Background = B(Night), Foreground = B(White), ResizeMode = ResizeMode.NoResize };
             // Set only by the verify handler, when a re-check finds both links, so the result
             // outlives dlg.Close().
             bool verified = false;
-            TextBlock steamStatus = Txt("", 13, "#FFC36C", true);
-            TextBlock discordStatus = Txt("", 13, "#FFC36C", true);
-            TextBlock msgTxt = Txt(pendingServer != null ? "You can browse all servers freely, but both Steam and Discord must be linked to your ZalleZa account before joining \"" + pendingServer.name + "\"." : "Link both Steam and Discord on the ZalleZa website so your launcher account is ready to join any server.", 13, "#9E9DB2", false);
+            TextBlock steamStatus = Txt("", 13, Gold, true);
+            TextBlock discordStatus = Txt("", 13, Gold, true);
+            TextBlock msgTxt = Txt(pendingServer != null ? "You can browse all servers freely, but both Steam and Discord must be linked to your ZalleZa account before joining \"" + pendingServer.name + "\"." : "Link both Steam and Discord on the ZalleZa website so your launcher account is ready to join any server.", 13, Muted, false);
             msgTxt.TextWrapping = TextWrapping.Wrap;
             // Used both at setup and after each verify, so the badges always mirror the latest api
             // fields.
             Action updateBadges = delegate {
                 steamStatus.Text = api.SteamLinked ? "✓ Steam Linked: " + api.SteamName : "✕ Steam Not Linked";
-                steamStatus.Foreground = B(api.SteamLinked ? "#4ADE95" : "#FFC36C");
+                steamStatus.Foreground = B(api.SteamLinked ? Green : Gold);
                 discordStatus.Text = api.DiscordLinked ? "✓ Discord Linked: " + api.DiscordName : "✕ Discord Not Linked";
-                discordStatus.Foreground = B(api.DiscordLinked ? "#4ADE95" : "#FFC36C");
+                discordStatus.Foreground = B(api.DiscordLinked ? Green : Gold);
             };
             updateBadges();
 
@@ -66,14 +66,14 @@ namespace ZalleZa {
                     dlg.Close();
                 } else {
                     msgTxt.Text = "Both Steam and Discord must show Linked before entering a server. Finish linking in your browser, then click Verify again.";
-                    msgTxt.Foreground = B("#FFC36C");
+                    msgTxt.Foreground = B(Gold);
                 }
             }, true);
             var cancelBtn = Btn("Keep Browsing", delegate { dlg.Close(); }, false);
             Border steamRow = Box(Ends(steamStatus, steamBtn), "#141524", 12, 8, "#2F2F48");
             Border discordRow = Box(Ends(discordStatus, discordBtn), "#141524", 12, 8, "#2F2F48");
             dlg.Content = new Border { Padding = M(24, 0, 0, 0), Child = Stack(
-                Txt("Link Steam & Discord", 22, "#FAFAFA", true),
+                Txt("Link Steam & Discord", 22, White, true),
                 Gap(msgTxt, 0, 8, 0, 14),
                 Gap(steamRow, 0, 0, 0, 10),
                 Gap(discordRow, 0, 0, 0, 16),

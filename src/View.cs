@@ -62,7 +62,7 @@ namespace ZalleZa
     /// <summary>
     /// With bold set, text is SemiBold rather than Bold. Text wraps by default.
     /// </summary>
-    public static TextBlock Txt(string text, double size = 14, string color = "#FAFAFA", bool bold = false) => new TextBlock { Text = text, FontSize = size, Foreground = B(color), FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
+    public static TextBlock Txt(string text, double size = 14, string color = White, bool bold = false) => new TextBlock { Text = text, FontSize = size, Foreground = B(color), FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal, TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
     /// <summary>
     /// Returns the same element typed as T, so a margin can be set inline inside another builder
     /// call. For example, Gap(x, 8) gives x a left margin of 8 only.
@@ -71,11 +71,11 @@ namespace ZalleZa
     /// <summary>
     /// The pad value applies on all four sides, and the border is always 1 pixel.
     /// </summary>
-    public static Border Box(UIElement content, string bg = "#CC13141E", int pad = 16, int radius = 10, string border = "#2D2D42") => new Border { Background = B(bg), CornerRadius = new CornerRadius(radius), Padding = new Thickness(pad), BorderBrush = B(border), BorderThickness = new Thickness(1), Child = content };
+    public static Border Box(UIElement content, string bg = PanelBg, int pad = 16, int radius = 10, string border = Line) => new Border { Background = B(bg), CornerRadius = new CornerRadius(radius), Padding = new Thickness(pad), BorderBrush = B(border), BorderThickness = new Thickness(1), Child = content };
     /// <summary>
     /// The fixed right margin of 5 spaces pills apart when several sit in a Row.
     /// </summary>
-    public static Border TagPill(string text, string bg = "#242538", string color = "#C8C7DA") => new Border { Background = B(bg), CornerRadius = new CornerRadius(4), Padding = M(7, 2, 7, 3), Margin = M(0, 0, 5, 0), BorderBrush = B("#33344D"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = text, FontSize = 11, Foreground = B(color), FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center } };
+    public static Border TagPill(string text, string bg = TagBg, string color = "#C8C7DA") => new Border { Background = B(bg), CornerRadius = new CornerRadius(4), Padding = M(7, 2, 7, 3), Margin = M(0, 0, 5, 0), BorderBrush = B("#33344D"), BorderThickness = new Thickness(1), Child = new TextBlock { Text = text, FontSize = 11, Foreground = B(color), FontWeight = FontWeights.Medium, VerticalAlignment = VerticalAlignment.Center } };
     /// <summary>
     /// Order matters here. The right element is added first and docked right, and content is added
     /// last, so with DockPanel's default LastChildFill it takes the remaining width.
@@ -118,7 +118,7 @@ namespace ZalleZa
       var b = new Button { Template = NavTemplate, Content = text, Foreground = B(active ? White : "#C2C1D4"), FontSize = 13, FontWeight = active ? FontWeights.SemiBold : FontWeights.Medium, Padding = M(12, 6, 12, 6), MinHeight = 32, Cursor = Cursors.Hand, Background = B(active ? "#309462FF" : "Transparent"), VerticalAlignment = VerticalAlignment.Center };
       b.Click += (s, e) => action(); return b;
     }
-    public static Button CardBtn(UIElement content, Action action, string bg = "#D9171825", string border = "#2D2D42", int pad = 14)
+    public static Button CardBtn(UIElement content, Action action, string bg = CardBg, string border = Line, int pad = 14)
     {
       // Both content alignments stretch, so the supplied content fills the whole card inside its
       // padding.
