@@ -42,7 +42,7 @@ catch{timer.Stop();}finally{sending=false;}}
 async Task Play(Uri uri,Grant pass){status.Text="Connecting…";
 try{socket.Options.Proxy=null;
 // The 6000 ms token only bounds the connect; receives use the long-lived cancel token.
-using(var health=new CancellationTokenSource(6000))await socket.ConnectAsync(uri,health.Token);
+using(var connectTimeout=new CancellationTokenSource(6000))await socket.ConnectAsync(uri,connectTimeout.Token);
 // Fragments are appended into one 16384-byte buffer until EndOfMessage; a message that fills it
 // throws.
 await Send(new{type="join",ticket=pass.ticket,version=1});var data=new byte[16384];while(!cancel.IsCancellationRequested){int at=0;while(true){if(at>=data.Length)throw new InvalidOperationException();var result=await socket.ReceiveAsync(new ArraySegment<byte>(data,at,data.Length-at),cancel.Token);if(result.MessageType==WebSocketMessageType.Close)return;at+=result.Count;if(result.EndOfMessage)break;}

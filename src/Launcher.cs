@@ -26,7 +26,6 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Windows.Interop;
-using Imaging = System.Windows.Media.Imaging;
 
 namespace ZalleZa
 {
@@ -60,7 +59,7 @@ namespace ZalleZa
         /// Keyed case-insensitively, so two URLs that differ only in letter case share one
         /// downloaded image.
         /// </summary>
-        readonly Dictionary<string, Imaging.BitmapImage> remoteArtCache = new Dictionary<string, Imaging.BitmapImage>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, BitmapImage> remoteArtCache = new Dictionary<string, BitmapImage>(StringComparer.OrdinalIgnoreCase);
         /// <summary>
         /// These defaults stand unless LoadPrefs finds valid saved values; console model only ever
         /// holds "series-x" or "series-s".
@@ -177,8 +176,8 @@ namespace ZalleZa
                 if (obj.ContainsKey("musicVolume")) { musicVolume = Math.Max(0, Math.Min(1, Convert.ToDouble(obj["musicVolume"]))); }
                 if (obj.ContainsKey("consoleModel") && obj["consoleModel"] is string)
                 {
-                    string localCm = (string)obj["consoleModel"];
-                    if (localCm == "series-x" || localCm == "series-s") { consoleModel = localCm; }
+                    string model = (string)obj["consoleModel"];
+                    if (model == "series-x" || model == "series-s") { consoleModel = model; }
                 }
             }
             catch { }
